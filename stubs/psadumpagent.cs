@@ -45,8 +45,8 @@ namespace psadumpagent
 		public int m_verboseLevel;
 		public string m_sessionPath;
 		public string m_repositoryUrl;
-		public bool m_dumpAdminInfo = true;
-		public bool m_dumpServerInfo = true;
+		public bool m_dumpAdminInfo;
+		public bool m_dumpServerInfo;
 		public DumpConfigurationMode m_dumpConfigutaionMode = DumpConfigurationMode.DumpAll;
 	}
 
@@ -82,10 +82,12 @@ namespace psadumpagent
 		private const string c_configKey = @"SOFTWARE\ZALNOTOR\PSA Config\Config";
 
 		/// <summary>
-		/// A value of the panel's configuration key, or null when it is missing.
+		/// A value of the panel's configuration key, or null when it is missing. Read one at a
+		/// time, as Mono's registry is not safe for threads.
 		/// </summary>
 		public static string GetConfigValue(string name)
 		{
+			lock (typeof(CommonEnv))
 			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(c_configKey))
 			{
 				return key == null ? null : (string)key.GetValue(name);
