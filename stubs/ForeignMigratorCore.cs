@@ -1,9 +1,13 @@
 // Stand-in for the migration manager's core library (ForeignMigratorCore): the exception, the
-// dump description and parameters passed over remoting, and the logger the agent writes to.
+// dump description and parameters passed over remoting, the agent interfaces the manager calls,
+// the translator of the locale files and the logger the agent writes to.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization;
+using System.Windows.Forms;
+using System.Xml.Linq;
 
 namespace ForeignMigratorCore
 {
@@ -35,6 +39,92 @@ namespace ForeignMigratorCore
 		{
 			m_PanelType = panelType;
 			m_MigrationParameters = parameters;
+		}
+	}
+
+	public class ConnectionParameters
+	{
+		public enum TransportType
+		{
+			http
+		}
+	}
+
+	public interface IWindowsScout
+	{
+		/// <summary>
+		/// XML naming the panel found on the host in detected-panel/@agent.
+		/// </summary>
+		string GetHostInfo();
+	}
+
+	public interface IAgent
+	{
+		void InitializeInternalAgent(string panelType);
+		void Initialize(MigrationParameters parameters);
+		DumpDescription InitializeDump(DumpDescription dumpDescription);
+		string GetQuickInfoXml();
+		string GetIpAddressXml(string selectedAccounts);
+		DumpDescription PrepareDump(DumpDescription dumpDescription, string selectedAccounts);
+	}
+
+	public interface IFileSender
+	{
+	}
+
+	public interface IRemoteFileSystemProvider
+	{
+	}
+
+	public interface IContentHandler
+	{
+	}
+
+	public static class Msc
+	{
+		/// <summary>
+		/// Logs the exception and, when asked, shows its message.
+		/// </summary>
+		public static void HandleException(Exception e, bool show = true, bool log = true)
+		{
+			if (log)
+			{
+				Logger.Logger.Error(e.Message, e.ToString());
+			}
+			if (show)
+			{
+				MessageBox.Show(e.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+			}
+		}
+	}
+
+	/// <summary>
+	/// The texts of one assembly, read from DIRECTORY/ASSEMBLYNAME.xml: string elements, each with
+	/// its key in an attribute. A key the file has not is an error.
+	/// </summary>
+	public class NewTranslator
+	{
+		private readonly Dictionary<string, string> m_texts;
+
+		public NewTranslator(string directory, string assemblyName)
+		{
+			m_texts = XElement.Load(Path.Combine(directory, assemblyName + ".xml")).Elements("string")
+				.ToDictionary(text => (string)text.Attribute("key"), text => text.Value);
+		}
+
+		public string GetString(string key)
+		{
+			string text;
+			if (!m_texts.TryGetValue(key, out text))
+			{
+				throw new MigratorException("No text for " + key);
+			}
+			return text;
+		}
+
+		public string Format(string key, params object[] args)
+		{
+			return String.Format(GetString(key), args);
 		}
 	}
 }

@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.Configuration;
 using ForeignMigratorCore;
+using psabackupcommon;
 using ForeignMigratorCore.Logger;
 using System.Text;
 using System.Net;
@@ -71,12 +72,9 @@ namespace WINAgentMng
 			}
 			SetChannelType(ref channelType);
 			
-			// The dump directory bypasses any setter. A relative path is dropped to empty.
+			// The dump directory bypasses any setter. A relative path is kept, so that it can be
+			// reported, and is never saved back.
 			m_dumpDirectory = ConfigurationManager.AppSettings[m_dumpDirectorySettingName];
-			if (!ConfigurationValidator.IsDumpDirectoryValid(m_dumpDirectory))
-			{				
-				m_dumpDirectory = ConfigurationValidator.m_DefaultDumpDirectory;
-			}                        
 
 			string ipAddress = ConfigurationManager.AppSettings[m_ipAddressSettingName];
 			if (!ConfigurationValidator.IsIPAddressValid(ipAddress))
@@ -244,7 +242,10 @@ namespace WINAgentMng
 				// saveParameter rejects null values, so nulls are stored as empty. An empty IP
 				// reads back as invalid, then as null again, so a save and reload gives the same
 				// state.
-				saveParameter(settingsNode, m_dumpDirectorySettingName, m_dumpDirectory != null ? m_dumpDirectory : string.Empty);								
+				if (IsValidDumpDirectory())
+				{
+					saveParameter(settingsNode, m_dumpDirectorySettingName, m_dumpDirectory != null ? m_dumpDirectory : string.Empty);								
+				}
 				saveParameter(settingsNode, m_ipAddressSettingName, m_ipAddress != null ? m_ipAddress.ToString() : string.Empty);
 				
 				XmlTextWriter writer = null;

@@ -2,6 +2,7 @@ using System;
 using ForeignMigratorCore.Logger;
 using System.IO;
 using ForeignMigratorCore;
+using psabackupcommon;
 
 namespace WINAgentMng
 {

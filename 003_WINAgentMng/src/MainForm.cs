@@ -553,7 +553,6 @@ namespace WINAgentMng
 			m_toolTip.SetToolTip(m_stateLabel, Translator.GetString("GUI_STATUS_CAPTION"));
 			m_portCaption.Text			= Translator.GetString("GUI_PORT_CAPTION"); 
 
-			m_toolTip.SetToolTip(m_stateLabel, Translator.GetString("GUI_PORT_CAPTION"));
 			m_StartButtonText			= Translator.GetString("GUI_START_BTN");
 			m_StopButtonText			= Translator.GetString("GUI_STOP_BTN");
 			m_exitButton.Text			= Translator.GetString("GUI_EXIT_BTN"); 

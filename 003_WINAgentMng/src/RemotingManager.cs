@@ -196,7 +196,7 @@ namespace WINAgentMng
 
 				switch( configWorker.ChannelType )
 				{
-					case EnumChannelType.Http:
+					case ChannelType.HTTP:
 						return new System.Runtime.Remoting.Channels.Http.HttpChannel( props, clientProvider, serverProvider );
 					default:
 						return new System.Runtime.Remoting.Channels.Tcp.TcpChannel( props, clientProvider, serverProvider );
