@@ -152,7 +152,8 @@ namespace Tests
 		static string state(Form form)
 		{
 			Application.DoEvents();
-			return form.Controls["m_stateLabel"].Text + "/" + form.Controls["m_starStoptButton"].Text;
+			var tray = (NotifyIcon)typeof(MainForm).GetField("m_notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+			return form.Controls["m_stateLabel"].Text + "/" + form.Controls["m_starStoptButton"].Text + "/" + tray.Text;
 		}
 
 		static bool answers()
@@ -223,11 +224,11 @@ namespace Tests
 			var states = AgentDomain.Create().OpenMainForm(viewer);
 
 			Assert.Equal("Migration Agent Status:", states[0]);
-			Assert.Equal("Started/Stop True", states[1]);
-			Assert.Equal("Stopped/Start False", states[2]);
-			Assert.Equal("Started/Stop " + (AgentDomain.Port + 1), states[3]);
-			Assert.Equal("Stopped/Start False", states[4]);
-			Assert.Equal("Started/Stop True", states[5]);
+			Assert.Equal("Started/Stop/Migration Agent is started True", states[1]);
+			Assert.Equal("Stopped/Start/Migration Agent is stopped False", states[2]);
+			Assert.Equal("Started/Stop/Migration Agent is started " + (AgentDomain.Port + 1), states[3]);
+			Assert.Equal("Stopped/Start/Migration Agent is stopped False", states[4]);
+			Assert.Equal("Started/Stop/Migration Agent is started True", states[5]);
 			for (int i = 0; i < 50 && !File.Exists(viewer + ".opened"); i++)
 			{
 				Thread.Sleep(100);

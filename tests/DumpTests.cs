@@ -115,17 +115,18 @@ namespace Tests
 		public void SelectionDumpsOnlyWhatItNamesEachOnce()
 		{
 			var dump = dumpXml("<migration-objects-list><client><name>client2</name><domains><domain><name>client2.example</name>" +
-				"</domain></domains></client><domain><name>admin.example</name></domain></migration-objects-list>", out _);
+				"</domain></domains></client><domain><name>reseller1.example</name></domain><filter>Configuration</filter></migration-objects-list>", out string folder);
 
 			Assert.Null(dump.Element("admin"));
 			Assert.Null(dump.Element("server"));
 			Assert.Empty(dump.Elements("reseller"));
 			Assert.Equal(new[] { "client2.example" }, named(dump, "client", "client2").Elements("domain").Select(d => d.Attribute("name").Value));
-			Assert.Equal(new[] { "admin.example" }, dump.Elements("domain").Select(d => d.Attribute("name").Value));
+			Assert.Equal(new[] { "reseller1.example" }, dump.Elements("domain").Select(d => d.Attribute("name").Value));
+			Assert.False(Directory.Exists(Path.Combine(folder, "domain_reseller1.example")));
 
-			var again = dumpXml(null, out string folder);
+			var again = dumpXml(null, out folder);
 			Assert.Equal(new[] { "admin.example" }, again.Elements("domain").Select(d => d.Attribute("name").Value));
-			Assert.True(File.Exists(Path.Combine(folder, "domain_client1.example/vhost.zip")));
+			Assert.True(File.Exists(Path.Combine(folder, "domain_reseller1.example/vhost.zip")));
 		}
 
 		[Fact]
