@@ -22,15 +22,19 @@ namespace Tests
 	{
 		public static readonly int Port = 20000 + System.Diagnostics.Process.GetCurrentProcess().Id % 20000;
 
+		static XElement setting(XDocument config, string key)
+		{
+			return config.Root.Element("appSettings").Elements("add").Single(a => a.Attribute("key").Value == key);
+		}
+
 		public static AgentDomain Create(params string[] settings)
 		{
 			var config = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WINAgentMng.exe.config"));
-			var appSettings = config.Root.Element("appSettings");
-			appSettings.Add(new XElement("add", new XAttribute("key", "Other"), new XAttribute("value", "kept")));
-			foreach (var setting in new[] { "IPAddress=127.0.0.1", "Port=" + Port, "ChannelType=TCP" }.Concat(settings))
+			config.Root.Element("appSettings").Add(new XElement("add", new XAttribute("key", "Other"), new XAttribute("value", "kept")));
+			foreach (var assignment in new[] { "IPAddress=127.0.0.1", "Port=" + Port, "ChannelType=TCP" }.Concat(settings))
 			{
-				var parts = setting.Split(new[] { '=' }, 2);
-				appSettings.Elements("add").Single(a => a.Attribute("key").Value == parts[0]).SetAttributeValue("value", parts[1]);
+				var parts = assignment.Split(new[] { '=' }, 2);
+				setting(config, parts[0]).SetAttributeValue("value", parts[1]);
 			}
 			string folder = Path.Combine(Path.GetTempPath(), "agent-test-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder);
@@ -44,7 +48,7 @@ namespace Tests
 
 		public string Setting(string key)
 		{
-			return XDocument.Load(ConfigFile).Root.Element("appSettings").Elements("add").Single(a => a.Attribute("key").Value == key).Attribute("value").Value;
+			return setting(XDocument.Load(ConfigFile), key).Attribute("value").Value;
 		}
 
 		public string Error(Action action)
@@ -89,7 +93,7 @@ namespace Tests
 		{
 			var worker = new ConfigurationWorker();
 			var config = XDocument.Load(ConfigFile);
-			config.Root.Element("appSettings").Elements("add").Single(a => a.Attribute("key").Value == "DumpDirectory").SetAttributeValue("value", "/chosen");
+			setting(config, "DumpDirectory").SetAttributeValue("value", "/chosen");
 			config.Save(ConfigFile);
 			worker.Save();
 			return worker.IsValidDumpDirectory() + " '" + worker.DumpDirectory + "' " + Setting("DumpDirectory");

@@ -13,17 +13,17 @@ namespace Tests
 {
 	public class DumpTests
 	{
-		public static string Dump(string selection)
+		static DumpDescription newDescription()
 		{
 			string folder = Path.Combine(Path.GetTempPath(), "dump-test-" + Guid.NewGuid().ToString("N"));
-			var description = new DumpDescription("psa", new MigrationParameters()) { m_RemoteNativeDumpDirectory = folder };
-			new PsaInfo<DumpEnv>(new MigrationParameters()).Dump(description, selection);
-			return folder;
+			return new DumpDescription("psa", new MigrationParameters()) { m_RemoteNativeDumpDirectory = folder };
 		}
 
 		static XElement dumpXml(string selection, out string folder)
 		{
-			folder = Dump(selection);
+			var description = newDescription();
+			folder = description.m_RemoteNativeDumpDirectory;
+			new PsaInfo<DumpEnv>(new MigrationParameters()).Dump(description, selection);
 			return XElement.Load(Path.Combine(folder, "dump.xml"));
 		}
 
@@ -133,17 +133,16 @@ namespace Tests
 		public void DumpTheEngineCannotFinishThrowsAndWritesAFailedResult()
 		{
 			execute("UPDATE misc SET val = '9.9' WHERE param = 'version'");
-			string folder = Path.Combine(Path.GetTempPath(), "dump-test-" + Guid.NewGuid().ToString("N"));
+			var description = newDescription();
 			try
 			{
-				var description = new DumpDescription("psa", new MigrationParameters()) { m_RemoteNativeDumpDirectory = folder };
 				Assert.Throws<MigratorException>(() => new PsaInfo<DumpEnv>(new MigrationParameters()).Dump(description, null));
 			}
 			finally
 			{
 				execute("UPDATE misc SET val = '10.1' WHERE param = 'version'");
 			}
-			Assert.Equal("error", XElement.Load(Path.Combine(folder, "execute_result.xml")).Attribute("status").Value);
+			Assert.Equal("error", XElement.Load(Path.Combine(description.m_RemoteNativeDumpDirectory, "execute_result.xml")).Attribute("status").Value);
 		}
 
 		[Fact]
