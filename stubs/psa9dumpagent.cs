@@ -278,7 +278,7 @@ namespace psa9dumpagent
 				&& DumpEnv.Params.m_dumpConfigutaionMode != DumpConfigurationMode.DumpConfigurationOnly)
 			{
 				DumpAgent.CreateVHostContentBuilder().AddVHost(Domain,
-					Path.Combine(CommonEnv.GetConfigValue("PRODUCT_ROOT_D"), "vhosts", Domain.name));
+					Path.Combine(DumpEnv.ProductRoot, "vhosts", Domain.name));
 			}
 			dumpDomainExtra();
 		}

@@ -114,9 +114,15 @@ namespace psadumpagent
 			Params = dumpParams;
 			Db = new PSADb(GetConfigValue("DB_CONNECTION"));
 			PsaStructure = new PsaStructure(Db);
+			ProductRoot = GetConfigValue("PRODUCT_ROOT_D");
 		}
 
 		public DumpParams Params { get; }
+
+		/// <summary>
+		/// The panel's install folder.
+		/// </summary>
+		public string ProductRoot { get; }
 		public PSADb Db { get; }
 		public PsaStructure PsaStructure { get; }
 
@@ -180,7 +186,7 @@ namespace psadumpagent
 
 		public string getCustomButtonFile(string fileName)
 		{
-			return Path.Combine(GetConfigValue("PRODUCT_ROOT_D"), "admin", "htdocs", "images", "custom_buttons", fileName);
+			return Path.Combine(ProductRoot, "admin", "htdocs", "images", "custom_buttons", fileName);
 		}
 
 		/// <summary>
@@ -191,7 +197,7 @@ namespace psadumpagent
 		{
 			string arguments = String.Join(" ", parameters.Select(parameter =>
 				parameter.Value == null ? parameter.Key : parameter.Key + " \"" + parameter.Value + "\""));
-			ProcessStartInfo startInfo = new ProcessStartInfo(Path.Combine(GetConfigValue("PRODUCT_ROOT_D"), "bin", utility), arguments);
+			ProcessStartInfo startInfo = new ProcessStartInfo(Path.Combine(ProductRoot, "bin", utility), arguments);
 			startInfo.UseShellExecute = false;
 			startInfo.RedirectStandardError = true;
 			using (Process process = Process.Start(startInfo))
