@@ -153,6 +153,24 @@ namespace Tests
 			}
 		}
 
+		/// <summary>
+		/// Start while another program holds the port, then once it is free: the error and state
+		/// of the first, and whether the second's worker lives without a lease that can expire.
+		/// </summary>
+		public string[] StartOnPortInUse()
+		{
+			var manager = new RemotingManager(new ConfigurationWorker());
+			var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, Port);
+			listener.Start();
+			string refused = Error(manager.Start) + " " + manager.IsStarted;
+			listener.Stop();
+			manager.Start();
+			var worker = (MarshalByRefObject)typeof(RemotingManager).GetField("m_remotingWoker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+			string lease = "lease " + System.Runtime.Remoting.RemotingServices.GetLifetimeService(worker);
+			manager.Stop();
+			return new[] { refused, lease };
+		}
+
 		static string state(Form form)
 		{
 			Application.DoEvents();
@@ -174,7 +192,8 @@ namespace Tests
 
 		/// <summary>
 		/// The window's state and whether the agent answers: opened, after Stop, after a changed port
-		/// and Start, after the --stop switch, after the Start event, then Help opened.
+		/// and Start, after the --stop switch, after the Start event, then Help opened; last, whether
+		/// a signal changed the window from another thread.
 		/// </summary>
 		public string[] OpenMainForm(string helpViewer)
 		{
@@ -192,6 +211,9 @@ namespace Tests
 			form.Controls["m_port"].Text = Port.ToString();
 			button.PerformClick();
 			button.PerformClick();
+			var label = form.Controls["m_stateLabel"];
+			bool offThread = false;
+			label.TextChanged += delegate { offThread |= label.InvokeRequired; };
 			typeof(App).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "--stop" } });
 			Thread.Sleep(1000);
 			states.Add(state(form) + " " + answers());
@@ -201,6 +223,7 @@ namespace Tests
 			((Button)form.Controls["m_helpButton"]).PerformClick();
 			button.PerformClick();
 			form.Close();
+			states.Add("signals handled off the window's thread: " + offThread);
 			return states.ToArray();
 		}
 
@@ -233,6 +256,7 @@ namespace Tests
 			Assert.Equal("Started/Stop/Migration Agent is started " + (AgentDomain.Port + 1), states[3]);
 			Assert.Equal("Stopped/Start/Migration Agent is stopped False", states[4]);
 			Assert.Equal("Started/Stop/Migration Agent is started True", states[5]);
+			Assert.Equal("signals handled off the window's thread: False", states[6]);
 			for (int i = 0; i < 50 && !File.Exists(viewer + ".opened"); i++)
 			{
 				Thread.Sleep(100);
@@ -252,6 +276,15 @@ namespace Tests
 			Assert.Equal("<ip-map><ip><shared><source>192.0.2.2</source></shared></ip></ip-map>", answers[2]);
 			Assert.Contains("<domain id=\"4\" name=\"admin.example\">", answers[3]);
 			Assert.Equal("Unknown panel type: other", answers[4]);
+		}
+
+		[Fact]
+		public void StartReportsAPortInUseAndTheStartedWorkerNeverExpires()
+		{
+			var answers = AgentDomain.Create().StartOnPortInUse();
+
+			Assert.Equal("Port " + AgentDomain.Port + " is used by another program False", answers[0]);
+			Assert.Equal("lease ", answers[1]);
 		}
 
 		[Fact]

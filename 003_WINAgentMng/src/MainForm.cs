@@ -456,7 +456,10 @@ namespace WINAgentMng
 				m_stateLabel.Text = m_stoppedText;
 			}
 			
+			Icon oldIcon = m_notifyIcon.Icon;
 			m_notifyIcon.Icon = icon;
+			if(oldIcon != null)
+				oldIcon.Dispose();
 		}
 
 		private void showHelp()
@@ -533,6 +536,7 @@ namespace WINAgentMng
 			catch (Exception e)
 			{
 				Logger.IgnoreError(e);
+				m_enableStart = false;
 			}
 
 			return;
@@ -595,10 +599,10 @@ namespace WINAgentMng
 						this.Invoke(m_closeDelegate);
 						return;
 					case 2:
-						doStart();
+						this.BeginInvoke(new MethodInvoker(doStart));
 						continue;
 					case 3:
-						doStop( );
+						this.BeginInvoke(new MethodInvoker(doStop));
 						continue;
 				}
 			}

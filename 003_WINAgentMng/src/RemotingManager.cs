@@ -96,6 +96,11 @@ namespace WINAgentMng
 		{
 			List<IChannel> m_channels = new List<IChannel>();
 
+			public override object InitializeLifetimeService()
+			{
+				return null;
+			}
+
 			public bool IsStarted
 			{
 				get
@@ -160,6 +165,7 @@ namespace WINAgentMng
 
 			private void registerChannels(ConfigurationWorker configWorker)
 			{
+				Exception lastError = null;
 				List<IPAddress> addresses = getIpAddressesToListern( configWorker );
 				foreach( IPAddress ipAddress in addresses )
 				{
@@ -176,11 +182,15 @@ namespace WINAgentMng
 					}
 					catch(Exception e)
 					{
+						lastError = e;
 						Logger.Warning( 
 							string.Format( "Unable to create channel on {0}", ipAddress ),
 							e.ToString() );
 					}
 				}
+
+				if( m_channels.Count == 0 && lastError != null )
+					throw lastError;
 			}
 
 			private static IChannel createChannel(ConfigurationWorker configWorker, IPAddress ipAddress)
