@@ -32,8 +32,6 @@ namespace WINAgentMng
 
 		public AdvancedSettingsForm(ConfigurationWorker configWorker)
 		{
-			// setControlsText writes a caption into the URI box, so the configured URI must be
-			// assigned after it, never before.
 			InitializeComponent();
 			setControlsText();
 			m_configWorker = configWorker;
@@ -220,9 +218,9 @@ namespace WINAgentMng
 			this.m_warningGroupBox.Text = Translator.GetString("GUI_WARNING_CAPTION");
 			this.m_warningLabel.Text = Translator.GetString("GUI_WARNING_TEXT");
 			this.m_versionCaption.Text = Translator.GetString("GUI_VERSION_CAPTION");
-			m_objectUri.Text = Translator.GetString("GUI_URI_CAPTION");
+			m_objectUriCaption.Text = Translator.GetString("GUI_URI_CAPTION");
 			m_toolTip.SetToolTip(m_objectUri, Translator.GetString("GUI_URI_HINT"));
-			m_channelType.Text = Translator.GetString("GUI_CHANNEL_CAPTION");
+			m_changeTypeCaption.Text = Translator.GetString("GUI_CHANNEL_CAPTION");
 			m_toolTip.SetToolTip(m_channelType, Translator.GetString("GUI_CHANNEL_HINT"));
 			m_okButton.Text = Translator.GetString("GUI_OK_BTN");
 			m_cancelButton.Text = Translator.GetString("GUI_CANCEL_BTN");
