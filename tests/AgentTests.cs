@@ -165,7 +165,7 @@ namespace Tests
 			string refused = Error(manager.Start) + " " + manager.IsStarted;
 			listener.Stop();
 			manager.Start();
-			var worker = (MarshalByRefObject)typeof(RemotingManager).GetField("m_remotingWoker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+			var worker = (MarshalByRefObject)typeof(RemotingManager).GetField("m_remotingWorker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
 			string lease = "lease " + System.Runtime.Remoting.RemotingServices.GetLifetimeService(worker);
 			manager.Stop();
 			return new[] { refused, lease };
@@ -175,7 +175,7 @@ namespace Tests
 		{
 			Application.DoEvents();
 			var tray = (NotifyIcon)typeof(MainForm).GetField("m_notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-			return form.Controls["m_stateLabel"].Text + "/" + form.Controls["m_starStoptButton"].Text + "/" + tray.Text;
+			return form.Controls["m_stateLabel"].Text + "/" + form.Controls["m_startStopButton"].Text + "/" + tray.Text;
 		}
 
 		static bool answers()
@@ -200,7 +200,7 @@ namespace Tests
 			Environment.SetEnvironmentVariable("MONO_HELP_VIEWER", helpViewer);
 			var form = new MainForm();
 			form.Show();
-			var button = (Button)form.Controls["m_starStoptButton"];
+			var button = (Button)form.Controls["m_startStopButton"];
 			var toolTip = (ToolTip)typeof(MainForm).GetField("m_toolTip", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 			var states = new System.Collections.Generic.List<string> { form.Text + " " + toolTip.GetToolTip(form.Controls["m_stateLabel"]), state(form) + " " + answers() };
 			button.PerformClick();

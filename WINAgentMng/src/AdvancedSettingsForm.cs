@@ -20,7 +20,7 @@ namespace WINAgentMng
 		private System.Windows.Forms.ComboBox m_channelType;
 		private System.Windows.Forms.TextBox m_objectUri;
 		private System.Windows.Forms.Label m_objectUriCaption;
-		private System.Windows.Forms.Label m_changeTypeCaption;
+		private System.Windows.Forms.Label m_channelTypeCaption;
 		private System.ComponentModel.IContainer components;
 		private System.Windows.Forms.Label m_warningLabel;
 		private System.Windows.Forms.GroupBox m_warningGroupBox;
@@ -70,7 +70,7 @@ namespace WINAgentMng
 			this.m_objectUri = new System.Windows.Forms.TextBox();
 			this.m_helpButton = new System.Windows.Forms.Button();
 			this.m_objectUriCaption = new System.Windows.Forms.Label();
-			this.m_changeTypeCaption = new System.Windows.Forms.Label();
+			this.m_channelTypeCaption = new System.Windows.Forms.Label();
 			this.m_warningGroupBox = new System.Windows.Forms.GroupBox();
 			this.m_warningLabel = new System.Windows.Forms.Label();
 			this.m_versionCaption = new System.Windows.Forms.Label();
@@ -123,7 +123,7 @@ namespace WINAgentMng
 			this.m_helpButton.TabIndex = 14;
 			this.m_helpButton.Text = "Help...";
 			this.m_toolTip.SetToolTip(this.m_helpButton, "Show Help");
-			this.m_helpButton.Click += new System.EventHandler(this.m_helpButtom_Click);
+			this.m_helpButton.Click += new System.EventHandler(this.m_helpButton_Click);
 			// 
 			// m_objectUriCaption
 			// 
@@ -134,14 +134,14 @@ namespace WINAgentMng
 			this.m_objectUriCaption.TabIndex = 15;
 			this.m_objectUriCaption.Text = "URI:";
 			// 
-			// m_changeTypeCaption
+			// m_channelTypeCaption
 			// 
-			this.m_changeTypeCaption.AutoSize = true;
-			this.m_changeTypeCaption.Location = new System.Drawing.Point(8, 144);
-			this.m_changeTypeCaption.Name = "m_changeTypeCaption";
-			this.m_changeTypeCaption.Size = new System.Drawing.Size(78, 16);
-			this.m_changeTypeCaption.TabIndex = 16;
-			this.m_changeTypeCaption.Text = "Channel Type:";
+			this.m_channelTypeCaption.AutoSize = true;
+			this.m_channelTypeCaption.Location = new System.Drawing.Point(8, 144);
+			this.m_channelTypeCaption.Name = "m_channelTypeCaption";
+			this.m_channelTypeCaption.Size = new System.Drawing.Size(78, 16);
+			this.m_channelTypeCaption.TabIndex = 16;
+			this.m_channelTypeCaption.Text = "Channel Type:";
 			// 
 			// m_warningGroupBox
 			// 
@@ -192,7 +192,7 @@ namespace WINAgentMng
 			this.Controls.Add(this.m_channelType);
 			this.Controls.Add(this.m_objectUri);
 			this.Controls.Add(this.m_objectUriCaption);
-			this.Controls.Add(this.m_changeTypeCaption);
+			this.Controls.Add(this.m_channelTypeCaption);
 			this.Controls.Add(this.m_helpButton);
 			this.Controls.Add(this.m_cancelButton);
 			this.Controls.Add(this.m_okButton);
@@ -220,7 +220,7 @@ namespace WINAgentMng
 			this.m_versionCaption.Text = Translator.GetString("GUI_VERSION_CAPTION");
 			m_objectUriCaption.Text = Translator.GetString("GUI_URI_CAPTION");
 			m_toolTip.SetToolTip(m_objectUri, Translator.GetString("GUI_URI_HINT"));
-			m_changeTypeCaption.Text = Translator.GetString("GUI_CHANNEL_CAPTION");
+			m_channelTypeCaption.Text = Translator.GetString("GUI_CHANNEL_CAPTION");
 			m_toolTip.SetToolTip(m_channelType, Translator.GetString("GUI_CHANNEL_HINT"));
 			m_okButton.Text = Translator.GetString("GUI_OK_BTN");
 			m_cancelButton.Text = Translator.GetString("GUI_CANCEL_BTN");
@@ -266,7 +266,7 @@ namespace WINAgentMng
 			DialogResult = DialogResult.Cancel;
 		}
 
-		private void m_helpButtom_Click(object sender, System.EventArgs e)
+		private void m_helpButton_Click(object sender, System.EventArgs e)
 		{
 			showHelp();
 		}
@@ -299,11 +299,11 @@ namespace WINAgentMng
 		private static string getVersion()
 		{
 			string agentAssemblyPath = typeof(IAgent).Assembly.Location;
-			System.Reflection.AssemblyName aasemblyName =
+			System.Reflection.AssemblyName assemblyName =
 				System.Reflection.AssemblyName.GetAssemblyName(agentAssemblyPath);
 
 			string build = System.IO.File.GetLastWriteTime(agentAssemblyPath).ToString("yyMMdd.HH");
-			return string.Format("{0} (build {1})", aasemblyName.Version, build);
+			return string.Format("{0} (build {1})", assemblyName.Version, build);
 		}
 
 		private void m_version_Click(object sender, System.EventArgs e)

@@ -139,9 +139,9 @@ namespace WINAgentMng
 			var xmlDocument = new System.Xml.XmlDocument();
 			xmlDocument.LoadXml(hostInfo);
 			// This throws if the host info has no detected-panel element with an agent attribute.
-			var pannelType = xmlDocument.SelectSingleNode("//detected-panel/@agent").Value;
-			agent.InitializeInternalAgent(pannelType);
-			var dumpDescription = new DumpDescription(pannelType, new MigrationParameters());
+			var panelType = xmlDocument.SelectSingleNode("//detected-panel/@agent").Value;
+			agent.InitializeInternalAgent(panelType);
+			var dumpDescription = new DumpDescription(panelType, new MigrationParameters());
 			agent.Initialize(dumpDescription.m_MigrationParameters);
 			agent.InitializeDump(dumpDescription);
 

@@ -27,8 +27,8 @@ namespace WINAgentMng
 		{
 			try
 			{
-				ushort dummy = ushort.Parse(port);
-				if (dummy == 0)
+				ushort parsedPort = ushort.Parse(port);
+				if (parsedPort == 0)
 				{
 					return false;
 				}
@@ -40,7 +40,7 @@ namespace WINAgentMng
 			}
 		}
 
-		public static bool IsOjectUriValid(string objectUri)
+		public static bool IsObjectUriValid(string objectUri)
 		{
 			return objectUri != null && objectUri != string.Empty;
 		}
@@ -108,7 +108,7 @@ namespace WINAgentMng
 			}
 		}
 
-		public static string CheckOjectUri(string objectUri)
+		public static string CheckObjectUri(string objectUri)
 		{
 			if (objectUri == null || objectUri == string.Empty)
 			{

@@ -22,10 +22,10 @@ namespace WINAgentMng
 		const string m_ipAddressSettingName = "IPAddress";
 		const string m_transportSettingName = "Transport";		
 
-		const string m_valueColumnName = "value";
-		const string m_keyColumnName = "key";
+		const string m_valueAttributeName = "value";
+		const string m_keyAttributeName = "key";
 		const string m_appSettingsTable = "appSettings";
-		const string m_addTableName = "add";
+		const string m_addNodeName = "add";
 		const string m_appSettingsXPath = "/configuration/appSettings";
 		const string m_configurationNodeName = "configuration";
 		const string m_appSettingsNodeName = "appSettings";
@@ -52,7 +52,7 @@ namespace WINAgentMng
 			objectUri = ConfigurationManager.AppSettings[m_objectUriSettingName];
 			// Invalid stored values are replaced by defaults before the setters run, so the
 			// constructor never hits the throwing paths in SetObjectUri or SetPort.
-			if (!ConfigurationValidator.IsOjectUriValid(objectUri))
+			if (!ConfigurationValidator.IsObjectUriValid(objectUri))
 			{				
 				objectUri = ConfigurationValidator.m_DefaultObjectUri;
 			}            
@@ -171,7 +171,7 @@ namespace WINAgentMng
 
 		public bool SetObjectUri(ref string objectUri)
 		{
-			m_objectUri = ConfigurationValidator.CheckOjectUri(objectUri);
+			m_objectUri = ConfigurationValidator.CheckObjectUri(objectUri);
 			if (m_objectUri != objectUri)
 			{
 				objectUri = m_objectUri;
@@ -310,7 +310,7 @@ namespace WINAgentMng
 			}
 			if (value == null)
 			{
-				throw new ArgumentNullException(m_valueColumnName);
+				throw new ArgumentNullException(m_valueAttributeName);
 			}
 			if (parameterName == null || parameterName == string.Empty)
 			{
@@ -323,15 +323,15 @@ namespace WINAgentMng
 			if (paramsNode == null)
 			{
 				XmlDocument xmlDoc = settingsNode.OwnerDocument;
-				paramsNode = xmlDoc.CreateElement(m_addTableName);
+				paramsNode = xmlDoc.CreateElement(m_addNodeName);
 				settingsNode.AppendChild(paramsNode);
 				
-				paramsNode.Attributes.Append(xmlDoc.CreateAttribute(m_keyColumnName));
-				paramsNode.Attributes.Append(xmlDoc.CreateAttribute(m_valueColumnName));
-				paramsNode.Attributes[m_keyColumnName].Value = parameterName;
+				paramsNode.Attributes.Append(xmlDoc.CreateAttribute(m_keyAttributeName));
+				paramsNode.Attributes.Append(xmlDoc.CreateAttribute(m_valueAttributeName));
+				paramsNode.Attributes[m_keyAttributeName].Value = parameterName;
 			}
 
-			paramsNode.Attributes[m_valueColumnName].Value = value;
+			paramsNode.Attributes[m_valueAttributeName].Value = value;
 		}
 		#endregion
 	}

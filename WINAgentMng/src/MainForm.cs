@@ -47,8 +47,8 @@ namespace WINAgentMng
 		private RemotingManager m_remotingManager;
 		private System.Windows.Forms.ToolTip m_toolTip;
 		private System.Windows.Forms.Button m_helpButton;
-		private System.Windows.Forms.Button m_advacedButton;
-		private System.Windows.Forms.Button m_starStoptButton;
+		private System.Windows.Forms.Button m_advancedButton;
+		private System.Windows.Forms.Button m_startStopButton;
 		private System.Windows.Forms.Button m_exitButton;
 		private ConfigurationWorker m_configWorker;
 		private CloseDelegate m_closeDelegate;
@@ -155,11 +155,11 @@ namespace WINAgentMng
 			this.m_port = new System.Windows.Forms.TextBox();
 			this.m_stateCaption = new System.Windows.Forms.Label();
 			this.m_stateLabel = new System.Windows.Forms.Label();
-			this.m_starStoptButton = new System.Windows.Forms.Button();
+			this.m_startStopButton = new System.Windows.Forms.Button();
 			this.m_exitButton = new System.Windows.Forms.Button();
 			this.m_toolTip = new System.Windows.Forms.ToolTip(this.components);
 			this.m_helpButton = new System.Windows.Forms.Button();
-			this.m_advacedButton = new System.Windows.Forms.Button();
+			this.m_advancedButton = new System.Windows.Forms.Button();
 			this.SuspendLayout();
 			// 
 			// m_notifyIcon
@@ -168,7 +168,7 @@ namespace WINAgentMng
 			this.m_notifyIcon.Icon = ((System.Drawing.Icon)(resources.GetObject("m_notifyIcon.Icon")));
 			this.m_notifyIcon.Text = "";
 			this.m_notifyIcon.Visible = true;
-			this.m_notifyIcon.DoubleClick += new System.EventHandler(this.notifiyIcon_DoubleClick);
+			this.m_notifyIcon.DoubleClick += new System.EventHandler(this.notifyIcon_DoubleClick);
 			// 
 			// m_contextMenu
 			// 
@@ -245,14 +245,14 @@ namespace WINAgentMng
 			this.m_stateLabel.Text = "State";
 			this.m_toolTip.SetToolTip(this.m_stateLabel, "Current service status");
 			// 
-			// m_starStoptButton
+			// m_startStopButton
 			// 
-			this.m_starStoptButton.Location = new System.Drawing.Point(160, 8);
-			this.m_starStoptButton.Name = "m_starStoptButton";
-			this.m_starStoptButton.TabIndex = 3;
-			this.m_starStoptButton.Text = "Start";
-			this.m_toolTip.SetToolTip(this.m_starStoptButton, "Start Service");
-			this.m_starStoptButton.Click += new System.EventHandler(this.menuItem_StartStop_Click);
+			this.m_startStopButton.Location = new System.Drawing.Point(160, 8);
+			this.m_startStopButton.Name = "m_startStopButton";
+			this.m_startStopButton.TabIndex = 3;
+			this.m_startStopButton.Text = "Start";
+			this.m_toolTip.SetToolTip(this.m_startStopButton, "Start Service");
+			this.m_startStopButton.Click += new System.EventHandler(this.menuItem_StartStop_Click);
 			// 
 			// m_exitButton
 			// 
@@ -270,28 +270,28 @@ namespace WINAgentMng
 			this.m_helpButton.TabIndex = 6;
 			this.m_helpButton.Text = "Help...";
 			this.m_toolTip.SetToolTip(this.m_helpButton, "Click to show help");
-			this.m_helpButton.Click += new System.EventHandler(this.m_helpButtom_Click);
+			this.m_helpButton.Click += new System.EventHandler(this.m_helpButton_Click);
 			// 
-			// m_advacedButton
+			// m_advancedButton
 			// 
-			this.m_advacedButton.Location = new System.Drawing.Point(48, 72);
-			this.m_advacedButton.Name = "m_advacedButton";
-			this.m_advacedButton.Size = new System.Drawing.Size(104, 23);
-			this.m_advacedButton.TabIndex = 10;
-			this.m_advacedButton.Text = "Advanced...";
-			this.m_toolTip.SetToolTip(this.m_advacedButton, "Click to set up channel and object URI for connecting with Plesk server");
-			this.m_advacedButton.Click += new System.EventHandler(this.m_AdvacedButton_Click);
+			this.m_advancedButton.Location = new System.Drawing.Point(48, 72);
+			this.m_advancedButton.Name = "m_advancedButton";
+			this.m_advancedButton.Size = new System.Drawing.Size(104, 23);
+			this.m_advancedButton.TabIndex = 10;
+			this.m_advancedButton.Text = "Advanced...";
+			this.m_toolTip.SetToolTip(this.m_advancedButton, "Click to set up channel and object URI for connecting with Plesk server");
+			this.m_advancedButton.Click += new System.EventHandler(this.m_advancedButton_Click);
 			// 
 			// MainForm
 			// 
 			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
 			this.ClientSize = new System.Drawing.Size(242, 102);
-			this.Controls.Add(this.m_advacedButton);
+			this.Controls.Add(this.m_advancedButton);
 			this.Controls.Add(this.m_stateLabel);
 			this.Controls.Add(this.m_stateCaption);
 			this.Controls.Add(this.m_port);
 			this.Controls.Add(this.m_portCaption);
-			this.Controls.Add(this.m_starStoptButton);
+			this.Controls.Add(this.m_startStopButton);
 			this.Controls.Add(this.m_exitButton);
 			this.Controls.Add(this.m_helpButton);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
@@ -302,7 +302,7 @@ namespace WINAgentMng
 			this.Text = "Plesk Migration Agent";
 			this.Resize += new System.EventHandler(this.mainForm_Resize);
 			this.HelpRequested += new System.Windows.Forms.HelpEventHandler(this.mainForm_HelpRequested);
-			this.DoubleClick += new System.EventHandler(this.notifiyIcon_DoubleClick);
+			this.DoubleClick += new System.EventHandler(this.notifyIcon_DoubleClick);
 			this.Closed += new System.EventHandler(this.MainForm_Closed);
 			this.ResumeLayout(false);
 
@@ -332,7 +332,7 @@ namespace WINAgentMng
 			doShow();
 		}
 
-		private void notifiyIcon_DoubleClick(object sender, System.EventArgs e)
+		private void notifyIcon_DoubleClick(object sender, System.EventArgs e)
 		{
 			doShow();
 		}
@@ -342,7 +342,7 @@ namespace WINAgentMng
 			this.Visible = ( this.WindowState != FormWindowState.Minimized );
 		}
 
-		private void m_helpButtom_Click(object sender, System.EventArgs e)
+		private void m_helpButton_Click(object sender, System.EventArgs e)
 		{
 			showHelp();
 		}
@@ -353,7 +353,7 @@ namespace WINAgentMng
 			hlpevent.Handled = true;
 		}
 
-		private void m_AdvacedButton_Click(object sender, System.EventArgs e)
+		private void m_advancedButton_Click(object sender, System.EventArgs e)
 		{
 			AdvancedSettingsForm form = new AdvancedSettingsForm( m_configWorker );
 			form.ShowDialog();
@@ -434,23 +434,23 @@ namespace WINAgentMng
 			m_menuItemStop.Enabled = isStarted;
 
 			m_port.Enabled = ! isStarted;
-			m_advacedButton.Enabled = !isStarted;
+			m_advancedButton.Enabled = !isStarted;
 			
 			Assembly assembly = Assembly.GetExecutingAssembly();
 			Icon icon = null;
 
 			if(isStarted)
 			{
-				m_starStoptButton.Text = m_StopButtonText;
-				m_toolTip.SetToolTip(m_starStoptButton, m_StopHint);
+				m_startStopButton.Text = m_StopButtonText;
+				m_toolTip.SetToolTip(m_startStopButton, m_StopHint);
 				m_notifyIcon.Text = m_NotifyIconStart;
 				icon = new Icon( assembly.GetManifestResourceStream( m_StartedIconName ) );
 				m_stateLabel.Text = m_startedText;
 			}
 			else
 			{
-				m_starStoptButton.Text = m_StartButtonText;
-				m_toolTip.SetToolTip(m_starStoptButton, m_StartHint);
+				m_startStopButton.Text = m_StartButtonText;
+				m_toolTip.SetToolTip(m_startStopButton, m_StartHint);
 				m_notifyIcon.Text = m_NotifyIconStop;
 				icon = new Icon( assembly.GetManifestResourceStream( m_StoppedIconName ) );
 				m_stateLabel.Text = m_stoppedText;
@@ -563,8 +563,8 @@ namespace WINAgentMng
 			m_toolTip.SetToolTip(m_exitButton, Translator.GetString("GUI_EXIT_BTN_HINT"));
 			m_helpButton.Text			= Translator.GetString("GUI_HELP_BTN");
 			m_toolTip.SetToolTip(m_helpButton, Translator.GetString("GUI_HELP_BTN_HINT"));
-			m_advacedButton.Text		= Translator.GetString("GUI_ADVANCED_BTN");
-			m_toolTip.SetToolTip(m_advacedButton, Translator.GetString("GUI_ADVANCED_BTN_HINT"));
+			m_advancedButton.Text		= Translator.GetString("GUI_ADVANCED_BTN");
+			m_toolTip.SetToolTip(m_advancedButton, Translator.GetString("GUI_ADVANCED_BTN_HINT"));
 		}
 		
 		void runExitListenerThread()

@@ -21,7 +21,7 @@ namespace WINAgentMng
 		
 		private ConfigurationWorker m_configWorker;
 		private AppDomain m_remotingDomain;
-		private RemotingWoker m_remotingWoker;
+		private RemotingWorker m_remotingWorker;
 
 		public RemotingManager(ConfigurationWorker configWorker)
 		{
@@ -35,7 +35,7 @@ namespace WINAgentMng
 		{
 			get
 			{
-				return m_remotingWoker != null;
+				return m_remotingWorker != null;
 			}
 		}
 
@@ -47,19 +47,19 @@ namespace WINAgentMng
 					return;//already started
 
 				m_remotingDomain = AppDomain.CreateDomain(c_RemotingDomainName);
-				m_remotingWoker = (RemotingWoker)m_remotingDomain.CreateInstanceFrom(
+				m_remotingWorker = (RemotingWorker)m_remotingDomain.CreateInstanceFrom(
 					                                 Assembly.GetExecutingAssembly().Location,
-					                                 typeof(RemotingWoker).ToString()).Unwrap();
+					                                 typeof(RemotingWorker).ToString()).Unwrap();
 
-				if(!m_remotingWoker.Start( m_configWorker ))
+				if(!m_remotingWorker.Start( m_configWorker ))
 				{
-					m_remotingWoker = null;
+					m_remotingWorker = null;
 					unloadRemotingDomain();
 				}
 			}
 			catch(MigratorException)
 			{
-				m_remotingWoker = null;
+				m_remotingWorker = null;
 				unloadRemotingDomain();
 				throw;
 			}
@@ -76,13 +76,13 @@ namespace WINAgentMng
 
 			try
 			{
-				m_remotingWoker.Stop();
+				m_remotingWorker.Stop();
 			}
 			catch
 			{
 			}
 
-			m_remotingWoker = null;
+			m_remotingWorker = null;
 			unloadRemotingDomain();
 		}
 
@@ -92,7 +92,7 @@ namespace WINAgentMng
 			m_remotingDomain = null;
 		}
 		
-		private class RemotingWoker : MarshalByRefObject
+		private class RemotingWorker : MarshalByRefObject
 		{
 			List<IChannel> m_channels = new List<IChannel>();
 
@@ -166,7 +166,7 @@ namespace WINAgentMng
 			private void registerChannels(ConfigurationWorker configWorker)
 			{
 				Exception lastError = null;
-				List<IPAddress> addresses = getIpAddressesToListern( configWorker );
+				List<IPAddress> addresses = getIpAddressesToListen( configWorker );
 				foreach( IPAddress ipAddress in addresses )
 				{
 					try
@@ -213,7 +213,7 @@ namespace WINAgentMng
 				}
 			}
 
-		    private static List<IPAddress> getIpAddressesToListern( ConfigurationWorker configWorker )
+		    private static List<IPAddress> getIpAddressesToListen( ConfigurationWorker configWorker )
 		    {
 		        List<IPAddress> addresses = new List<IPAddress>();
 
@@ -225,9 +225,9 @@ namespace WINAgentMng
 		        {
 		            foreach( NetworkInterface netInterface in NetworkInterface.GetAllNetworkInterfaces() )
 		            {
-		                foreach( IPAddressInformation randomIPInformation in netInterface.GetIPProperties().UnicastAddresses )
+		                foreach( IPAddressInformation ipInformation in netInterface.GetIPProperties().UnicastAddresses )
 		                {
-		                    IPAddress ipAddress = randomIPInformation.Address;
+		                    IPAddress ipAddress = ipInformation.Address;
 		                    if( !IPAddress.IsLoopback( ipAddress ) )
 		                    {
 		                        addresses.Add( ipAddress );
