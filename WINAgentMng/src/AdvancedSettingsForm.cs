@@ -214,20 +214,20 @@ namespace WINAgentMng
 
 		void setControlsText()
 		{
-			Text = Translator.GetString("GUI_ADVANCED_FORM_CAPTION");
-			this.m_warningGroupBox.Text = Translator.GetString("GUI_WARNING_CAPTION");
-			this.m_warningLabel.Text = Translator.GetString("GUI_WARNING_TEXT");
-			this.m_versionCaption.Text = Translator.GetString("GUI_VERSION_CAPTION");
-			m_objectUriCaption.Text = Translator.GetString("GUI_URI_CAPTION");
-			m_toolTip.SetToolTip(m_objectUri, Translator.GetString("GUI_URI_HINT"));
-			m_channelTypeCaption.Text = Translator.GetString("GUI_CHANNEL_CAPTION");
-			m_toolTip.SetToolTip(m_channelType, Translator.GetString("GUI_CHANNEL_HINT"));
-			m_okButton.Text = Translator.GetString("GUI_OK_BTN");
-			m_cancelButton.Text = Translator.GetString("GUI_CANCEL_BTN");
-			m_helpButton.Text = Translator.GetString("GUI_HELP_BTN");
-			m_toolTip.SetToolTip(m_helpButton, Translator.GetString("GUI_HELP_BTN_HINT"));
-			m_warningGroupBox.Text = Translator.GetString("GUI_WARNING_CAPTION");
-			m_warningLabel.Text = Translator.GetString("GUI_WARNING_TEXT");
+			Text = Translator.GetString(Translator.GUI_ADVANCED_FORM_CAPTION);
+			this.m_warningGroupBox.Text = Translator.GetString(Translator.GUI_WARNING_CAPTION);
+			this.m_warningLabel.Text = Translator.GetString(Translator.GUI_WARNING_TEXT);
+			this.m_versionCaption.Text = Translator.GetString(Translator.GUI_VERSION_CAPTION);
+			m_objectUriCaption.Text = Translator.GetString(Translator.GUI_URI_CAPTION);
+			m_toolTip.SetToolTip(m_objectUri, Translator.GetString(Translator.GUI_URI_HINT));
+			m_channelTypeCaption.Text = Translator.GetString(Translator.GUI_CHANNEL_CAPTION);
+			m_toolTip.SetToolTip(m_channelType, Translator.GetString(Translator.GUI_CHANNEL_HINT));
+			m_okButton.Text = Translator.GetString(Translator.GUI_OK_BTN);
+			m_cancelButton.Text = Translator.GetString(Translator.GUI_CANCEL_BTN);
+			m_helpButton.Text = Translator.GetString(Translator.GUI_HELP_BTN);
+			m_toolTip.SetToolTip(m_helpButton, Translator.GetString(Translator.GUI_HELP_BTN_HINT));
+			m_warningGroupBox.Text = Translator.GetString(Translator.GUI_WARNING_CAPTION);
+			m_warningLabel.Text = Translator.GetString(Translator.GUI_WARNING_TEXT);
 		}
 
 		/// <summary>

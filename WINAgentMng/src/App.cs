@@ -119,8 +119,8 @@ namespace WINAgentMng
 			Mutex mutex = WinAPI.CreateMutex(m_mutexName);
 			if (mutex==null)
 			{
-				MessageBox.Show(Translator.GetString("GUI_AGENT_ALREADY_RUNNING"), 
-					Translator.GetString("GUI_MAIN_FORM_CAPTION") ,
+				MessageBox.Show(Translator.GetString(Translator.GUI_AGENT_ALREADY_RUNNING), 
+					Translator.GetString(Translator.GUI_MAIN_FORM_CAPTION) ,
 					MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return;
 			}

@@ -103,7 +103,7 @@ namespace WINAgentMng
 			}
 			catch
 			{
-				string text = Translator.GetString("ERR_INVALID_PORT_NUMBER");
+				string text = Translator.GetString(Translator.ERR_INVALID_PORT_NUMBER);
 				throw new ForeignMigratorCore.MigratorException(text);
 			}
 		}
@@ -112,7 +112,7 @@ namespace WINAgentMng
 		{
 			if (objectUri == null || objectUri == string.Empty)
 			{
-				string text = Translator.GetString("ERR_ENTER_OBJECT_URI");
+				string text = Translator.GetString(Translator.ERR_ENTER_OBJECT_URI);
 				throw new ForeignMigratorCore.MigratorException(text);
 			}
 			return objectUri;

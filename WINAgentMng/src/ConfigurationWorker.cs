@@ -198,7 +198,7 @@ namespace WINAgentMng
 			// null.
 			if (m_ipAddress == null)
 			{				
-				ipAddress = Translator.GetString("GUI_ALL_IP");
+				ipAddress = Translator.GetString(Translator.GUI_ALL_IP);
 				return false;
 			}
 			return true;

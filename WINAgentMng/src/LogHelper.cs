@@ -32,7 +32,7 @@ namespace WINAgentMng
 				FileUtils.DeleteFile(logFileName);
 			}
 
-			logFileName = getLogFilename("RemotingDomain");
+			logFileName = getLogFilename(RemotingManager.c_RemotingDomainName);
 			if (FileUtils.IsFileExists(logFileName))
 			{
 				FileUtils.DeleteFile(logFileName);

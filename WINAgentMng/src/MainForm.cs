@@ -77,7 +77,7 @@ namespace WINAgentMng
 
 			if (!m_configWorker.IsValidDumpDirectory())
 			{
-				string message = Translator.Format("ERR_UNABLE_RELATIVE_DUMP_DIRECTORY_AGENT",
+				string message = Translator.Format(Translator.ERR_UNABLE_RELATIVE_DUMP_DIRECTORY_AGENT,
 					AppDomain.CurrentDomain.SetupInformation.ConfigurationFile,
 					"DumpDirectory",
 					m_configWorker.DumpDirectory,
@@ -479,7 +479,7 @@ namespace WINAgentMng
 		{
 			if(m_port.Text != m_configWorker.Port.ToString())
 			{
-				if(MessageBox.Show( this, Translator.GetString("GUI_SAVE_CHANGE"), this.Text, 
+				if(MessageBox.Show( this, Translator.GetString(Translator.GUI_SAVE_CHANGE), this.Text, 
 					MessageBoxButtons.YesNo, MessageBoxIcon.Question ) == DialogResult.Yes)
 				{
 					saveToConfig();
@@ -544,27 +544,27 @@ namespace WINAgentMng
 
 		void setControlsText()
 		{
-			this.Text					= Translator.GetString("GUI_MAIN_FORM_CAPTION");
-			m_startedText				= Translator.GetString("GUI_START_STATUS");
-			m_stoppedText				= Translator.GetString("GUI_STOP_STATUS");
-			m_StartHint					= Translator.GetString("GUI_START_BTN_HINT");
-			m_StopHint					= Translator.GetString("GUI_STOP_BTN_HINT");
-			m_NotifyIconStart			= Translator.GetString("GUI_START_TRAY");
-			m_NotifyIconStop			= Translator.GetString("GUI_STOP_TRAY");
+			this.Text					= Translator.GetString(Translator.GUI_MAIN_FORM_CAPTION);
+			m_startedText				= Translator.GetString(Translator.GUI_START_STATUS);
+			m_stoppedText				= Translator.GetString(Translator.GUI_STOP_STATUS);
+			m_StartHint					= Translator.GetString(Translator.GUI_START_BTN_HINT);
+			m_StopHint					= Translator.GetString(Translator.GUI_STOP_BTN_HINT);
+			m_NotifyIconStart			= Translator.GetString(Translator.GUI_START_TRAY);
+			m_NotifyIconStop			= Translator.GetString(Translator.GUI_STOP_TRAY);
 			
-			m_toolTip.SetToolTip(m_port, Translator.GetString("GUI_PORT_HINT"));
-			m_stateCaption.Text			= Translator.GetString("GUI_STATUS_CAPTION");
-			m_toolTip.SetToolTip(m_stateLabel, Translator.GetString("GUI_STATUS_CAPTION"));
-			m_portCaption.Text			= Translator.GetString("GUI_PORT_CAPTION"); 
+			m_toolTip.SetToolTip(m_port, Translator.GetString(Translator.GUI_PORT_HINT));
+			m_stateCaption.Text			= Translator.GetString(Translator.GUI_STATUS_CAPTION);
+			m_toolTip.SetToolTip(m_stateLabel, Translator.GetString(Translator.GUI_STATUS_HINT));
+			m_portCaption.Text			= Translator.GetString(Translator.GUI_PORT_CAPTION); 
 
-			m_StartButtonText			= Translator.GetString("GUI_START_BTN");
-			m_StopButtonText			= Translator.GetString("GUI_STOP_BTN");
-			m_exitButton.Text			= Translator.GetString("GUI_EXIT_BTN"); 
-			m_toolTip.SetToolTip(m_exitButton, Translator.GetString("GUI_EXIT_BTN_HINT"));
-			m_helpButton.Text			= Translator.GetString("GUI_HELP_BTN");
-			m_toolTip.SetToolTip(m_helpButton, Translator.GetString("GUI_HELP_BTN_HINT"));
-			m_advancedButton.Text		= Translator.GetString("GUI_ADVANCED_BTN");
-			m_toolTip.SetToolTip(m_advancedButton, Translator.GetString("GUI_ADVANCED_BTN_HINT"));
+			m_StartButtonText			= Translator.GetString(Translator.GUI_START_BTN);
+			m_StopButtonText			= Translator.GetString(Translator.GUI_STOP_BTN);
+			m_exitButton.Text			= Translator.GetString(Translator.GUI_EXIT_BTN); 
+			m_toolTip.SetToolTip(m_exitButton, Translator.GetString(Translator.GUI_EXIT_BTN_HINT));
+			m_helpButton.Text			= Translator.GetString(Translator.GUI_HELP_BTN);
+			m_toolTip.SetToolTip(m_helpButton, Translator.GetString(Translator.GUI_HELP_BTN_HINT));
+			m_advancedButton.Text		= Translator.GetString(Translator.GUI_ADVANCED_BTN);
+			m_toolTip.SetToolTip(m_advancedButton, Translator.GetString(Translator.GUI_ADVANCED_BTN_HINT));
 		}
 		
 		void runExitListenerThread()
@@ -580,9 +580,9 @@ namespace WINAgentMng
 				m_listenerCloseEventName, false, false );
 
 			WaitHandle evCloseGlobalHandle = Legacy.WinAPI.CreateEvent( m_closeEventName, false, false );
-			WaitHandle evKillGlobalHandle = Legacy.WinAPI.CreateEvent( @"Global\WINAgentMngKill", false, false );
-			WaitHandle evStartGlobalHandle = Legacy.WinAPI.CreateEvent( @"Global\WINAgentMngStart", false, false );
-			WaitHandle evStopGlobalHandle = Legacy.WinAPI.CreateEvent( @"Global\WINAgentMngStop", false, false );
+			WaitHandle evKillGlobalHandle = Legacy.WinAPI.CreateEvent( App.m_KillEventName, false, false );
+			WaitHandle evStartGlobalHandle = Legacy.WinAPI.CreateEvent( App.m_StartEventName, false, false );
+			WaitHandle evStopGlobalHandle = Legacy.WinAPI.CreateEvent( App.m_StopEventName, false, false );
 
 			while( true )
 			{

@@ -131,7 +131,7 @@ namespace WINAgentMng
 				}
 				catch(SocketException se)
 				{
-					if(se.ErrorCode == 10048)
+					if(se.SocketErrorCode == SocketError.AddressAlreadyInUse)
 						throw new MigratorException( String.Format("Port {0} is used by another program", configWorker.Port) );
 					
 					Msc.HandleException( se );
