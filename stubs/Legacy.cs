@@ -7,17 +7,17 @@ namespace Legacy
 {
 	public static class WinAPI
 	{
-		private static readonly Dictionary<string, EventWaitHandle> s_events = new Dictionary<string, EventWaitHandle>();
+		private static readonly Dictionary<string, AutoResetEvent> s_events = new Dictionary<string, AutoResetEvent>();
 		private static readonly Dictionary<string, Mutex> s_mutexes = new Dictionary<string, Mutex>();
 
 		/// <summary>
 		/// The same AutoResetEvent for the same name.
 		/// </summary>
-		public static EventWaitHandle CreateEvent(string name, bool manualReset, bool initialState)
+		public static AutoResetEvent CreateEvent(string name, bool manualReset, bool initialState)
 		{
 			lock (s_events)
 			{
-				EventWaitHandle handle;
+				AutoResetEvent handle;
 				if (!s_events.TryGetValue(name, out handle))
 				{
 					handle = new AutoResetEvent(initialState);

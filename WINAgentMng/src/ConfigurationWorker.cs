@@ -48,8 +48,7 @@ namespace WINAgentMng
 			// domain.
 			m_configurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
 			
-			string objectUri;			
-			objectUri = ConfigurationManager.AppSettings[m_objectUriSettingName];
+			string objectUri = ConfigurationManager.AppSettings[m_objectUriSettingName];
 			// Invalid stored values are replaced by defaults before the setters run, so the
 			// constructor never hits the throwing paths in SetObjectUri or SetPort.
 			if (!ConfigurationValidator.IsObjectUriValid(objectUri))

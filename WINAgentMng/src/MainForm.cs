@@ -507,10 +507,10 @@ namespace WINAgentMng
 			if(m_manualClose)
 			{
 				showSaveChangesDialog();
-				AutoResetEvent closeEvent = (AutoResetEvent)(object)Legacy.WinAPI.CreateEvent( m_closeEventName, false, false );
+				AutoResetEvent closeEvent = Legacy.WinAPI.CreateEvent( m_closeEventName, false, false );
 				closeEvent.Set();
 				
-				AutoResetEvent listenerCloseEvent = (AutoResetEvent)(object)Legacy.WinAPI.CreateEvent( m_listenerCloseEventName, false, false );
+				AutoResetEvent listenerCloseEvent = Legacy.WinAPI.CreateEvent( m_listenerCloseEventName, false, false );
 				listenerCloseEvent.WaitOne();
 
 				if (m_httpsTransportCleanupThread.IsAlive)
@@ -576,7 +576,7 @@ namespace WINAgentMng
 
 		void exitListenerThread()
 		{
-			AutoResetEvent listenerCloseEvent = ( AutoResetEvent )(object) Legacy.WinAPI.CreateEvent( 
+			AutoResetEvent listenerCloseEvent = Legacy.WinAPI.CreateEvent( 
 				m_listenerCloseEventName, false, false );
 
 			WaitHandle evCloseGlobalHandle = Legacy.WinAPI.CreateEvent( m_closeEventName, false, false );

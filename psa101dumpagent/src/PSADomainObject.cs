@@ -35,7 +35,7 @@ namespace psa101dumpagent
 				if ( !DumpEnv.Params.ForConflicts )
 				{
 					// One properties read feeds both the plan items and the bundle.
-					System.Collections.Generic.IDictionary<string, string> subscriptionProperties = new SubscriptionProperties( DumpAgent ).ByObjectId( Domain.id, "domain" );
+					IDictionary<string, string> subscriptionProperties = new SubscriptionProperties( DumpAgent ).ByObjectId( Domain.id, "domain" );
 
 					PlanItemsDumper planItemsDumper = ( ( DumpersFactory )DumpAgent.DumpersFactory ).PlanItemsDumper;
 					List<string> planItemNames = planItemsDumper.PlanItemNames;

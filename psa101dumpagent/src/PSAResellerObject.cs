@@ -21,7 +21,7 @@ namespace psa101dumpagent
 			{
 				// Reseller catalog filters are read from the reseller's subscription properties,
 				// stored under object type "client".
-				System.Collections.Generic.IDictionary<string, string> subscriptionProperties = new SubscriptionProperties( DumpAgent ).ByObjectId( Client.id, "client" );
+				IDictionary<string, string> subscriptionProperties = new SubscriptionProperties( DumpAgent ).ByObjectId( Client.id, "client" );
 				Client.preferences.apsBundle = new ApsBundleDumper( DumpAgent ).dumpApsBundle( subscriptionProperties );
 
 				BrandingDumper brandingDumper = new BrandingDumper( DumpAgent );
